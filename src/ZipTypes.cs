@@ -61,6 +61,41 @@ internal enum CompressionMethod
     WinZipAES = 99,
 }
 
+/// <summary>
+/// An entry of an archive, as handed to an <see cref="EntryHandler"/>.
+/// </summary>
+internal sealed class ArchiveEntry
+{
+}
+
+/// <summary>
+/// The source that an archive entry is read from.
+/// </summary>
+internal sealed class EntrySource
+{
+}
+
+/// <summary>
+/// The data of an item event.
+/// </summary>
+internal class ItemEventArgs : System.EventArgs
+{
+}
+
+/// <summary>
+/// The data of a result event.
+/// </summary>
+internal class ResultEventArgs : System.EventArgs
+{
+}
+
+/// <summary>
+/// The data of a progress event.
+/// </summary>
+internal class ProgressEventArgs : System.EventArgs
+{
+}
+
 internal delegate void EntryHandler(ArchiveEntry entry, EntrySource source, string name);
 
 internal delegate void ItemEventHandler(object sender, ItemEventArgs e);
