@@ -13,14 +13,14 @@ namespace Dorvara.Plugins.Authorizer.Tests
     public class DialogTests
     {
         [Fact]
-        public void TheDialogOfMainConnectsToTheTypedAddress()
+        public void TheDialogOfMainConnectsToTheTypedAddressAndTheRefusalIsShown()
         {
             Setup.Reset(Setup.SilentAddress);
-            Authorizer.IsDisplayingLicenseServerMessages = false;
             bool connected = false;
+            bool refusalShown = false;
             Thread user = new Thread(() =>
                 {
-                    for (int tries = 0; tries < 300 && !connected; tries++)
+                    for (int tries = 0; tries < 300 && !refusalShown; tries++)
                     {
                         Thread.Sleep(100);
                         if (Application.OpenForms.Count > 0)
@@ -28,10 +28,18 @@ namespace Dorvara.Plugins.Authorizer.Tests
                             Form form = Application.OpenForms[0];
                             form.Invoke((Action)(() =>
                                 {
-                                    form.Controls.Find("addressBox", true)[0].Text = Setup.StandInAddress;
-                                    ((Button)form.Controls.Find("connectButton", true)[0]).PerformClick();
+                                    if (form.Text == "License error")
+                                    {
+                                        refusalShown = true;
+                                        form.Close();
+                                    }
+                                    else if (!connected)
+                                    {
+                                        form.Controls.Find("addressBox", true)[0].Text = Setup.StandInAddress;
+                                        ((Button)form.Controls.Find("connectButton", true)[0]).PerformClick();
+                                        connected = true;
+                                    }
                                 }));
-                            connected = true;
                         }
                     }
                 });
@@ -40,6 +48,7 @@ namespace Dorvara.Plugins.Authorizer.Tests
             Assert.Equal(Setup.RefusedExitCode("42"), Authorizer.Main(new[] { "42" }));
             user.Join();
             Assert.True(connected);
+            Assert.True(refusalShown);
             Assert.Equal(Setup.StandInAddress, Authorizer.GetLicenseServerIP("none"));
         }
 
