@@ -99,7 +99,7 @@ namespace StandIns
             string answer;
             try
             {
-                string request = Decode(Encoding.UTF8.GetString(data, 0, count));
+                string request = Crypto.Decode(Encoding.UTF8.GetString(data, 0, count), "PASS_PHRASE_PLACEHOLDER", "SALT_PLACEHOLDER", "KEY_PLACEHOLDER", 1, "VECTOR_PLACEHOLDER", 128);
                 answer = request.StartsWith("user") ? "false:1:No license is available on this license server." : "false:3:The request names no user.";
             }
             catch (Exception)
@@ -110,14 +110,6 @@ namespace StandIns
             string encoded = Crypto.Encode(answer, "PASS_PHRASE_PLACEHOLDER", "SALT_PLACEHOLDER", "KEY_PLACEHOLDER", 1, "VECTOR_PLACEHOLDER", 128);
             byte[] bytes = Encoding.ASCII.GetBytes(Convert.ToBase64String(Encoding.UTF8.GetBytes(encoded)));
             stream.Write(bytes, 0, bytes.Length);
-        }
-
-        /// <summary>
-        /// Decodes a request with the values that the client encodes it with.
-        /// </summary>
-        private static string Decode(string request)
-        {
-            return Crypto.Decode(request, "PASS_PHRASE_PLACEHOLDER", "SALT_PLACEHOLDER", "KEY_PLACEHOLDER", 1, "VECTOR_PLACEHOLDER", 128);
         }
 
         /// <summary>

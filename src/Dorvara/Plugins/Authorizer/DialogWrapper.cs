@@ -49,7 +49,7 @@ namespace Dorvara.Plugins.Authorizer
                 TextBox addressBox = new TextBox { Name = "addressBox", Text = values.licenseServerAddress, Dock = DockStyle.Fill };
                 Label unassignedLabel = new Label { AutoSize = true };
                 Label assignedLabel = new Label { AutoSize = true };
-                TextBox logBox = new TextBox { Name = "logBox", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
+                TextBox logBox = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
                 string downloadUrl = string.Format(values.assignAndDownloadLicenseServerUrl, values.hardwareId, values.userRoleToken, values.workstationName, values.workstationPlatform, values.licenseCount != -1 ? values.licenseCount.ToString() : "all");
 
                 AddRow(layout, "License server address:", addressBox);
@@ -66,7 +66,7 @@ namespace Dorvara.Plugins.Authorizer
 
                 Button licenseButton = new Button { Text = "License this computer", AutoSize = true };
                 Button connectButton = new Button { Name = "connectButton", Text = "Connect", DialogResult = DialogResult.OK, AutoSize = true };
-                Button cancelButton = new Button { Name = "cancelButton", Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
+                Button cancelButton = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true };
                 licenseButton.Click += (sender, e) =>
                     {
                         if (values.licenseThisComputer(logger, values.userRoleToken, values.hardwareId, values.licenseCount))
