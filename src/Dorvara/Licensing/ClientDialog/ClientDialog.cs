@@ -57,7 +57,7 @@ namespace Dorvara.Licensing.ClientDialog
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     [return: MarshalAs(UnmanagedType.I1)]
-    public delegate bool ShowDialog(ref Parameters paramters);
+    public delegate bool ShowDialog(ref Parameters parameters);
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
     public delegate void ShowMessageBox(string message, string title);
