@@ -83,10 +83,10 @@ namespace Dorvara.Plugins.Authorizer
             }
 
         /// <summary>
-        /// Gets the user role token file path.
+        /// Gets the file path of the license server installed on this computer.
         /// </summary>
-        /// <returns></returns>
-        private static string GetUserRoleTokenFilePath()
+        /// <returns>The file path of the installed license server</returns>
+        private static string GetInstalledLicenseServerFilePath()
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), 
                                 Path.Combine("Dorvara", "PluginLicenseCodes.xml"));
@@ -102,10 +102,10 @@ namespace Dorvara.Plugins.Authorizer
         }
 
         /// <summary>
-        /// Gets the license server token file path.
+        /// Gets the license server IP file path.
         /// </summary>
-        /// <returns>The file path where the license server token is stored</returns>
-        private static string GetLicenseServerTokenFilePath()
+        /// <returns>The file path where the license server IP is stored</returns>
+        private static string GetLicenseServerIPFilePath()
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorvaraSoftLicenseServerIP");
         }
@@ -142,9 +142,9 @@ namespace Dorvara.Plugins.Authorizer
         /// <returns>License Server IP</returns>
         public static string GetLicenseServerIP(string defaultValue)
         {
-            if (File.Exists(GetLicenseServerTokenFilePath()))
+            if (File.Exists(GetLicenseServerIPFilePath()))
                 {
-                    return File.ReadAllText(GetLicenseServerTokenFilePath());
+                    return File.ReadAllText(GetLicenseServerIPFilePath());
                 }
 
             return defaultValue;
@@ -156,7 +156,7 @@ namespace Dorvara.Plugins.Authorizer
         /// <param name="value">The value.</param>
         public static void SetLicenseServerIP(string value)
         {
-            File.WriteAllText(GetLicenseServerTokenFilePath(), value);
+            File.WriteAllText(GetLicenseServerIPFilePath(), value);
         }
 
         /// <summary>
@@ -198,10 +198,10 @@ namespace Dorvara.Plugins.Authorizer
                 }
                 catch (SocketException)
                 {
-                    if (firstAttempt && File.Exists(GetUserRoleTokenFilePath()))
+                    if (firstAttempt && File.Exists(GetInstalledLicenseServerFilePath()))
                         {
                             firstAttempt = false;
-                            FileHelper.Execute(GetUserRoleTokenFilePath(), @"TCP", true, true);
+                            FileHelper.Execute(GetInstalledLicenseServerFilePath(), @"TCP", true, true);
                         }
                     else if (showDialog && showDialogCallback != null)
                         {
