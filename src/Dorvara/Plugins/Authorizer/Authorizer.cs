@@ -363,9 +363,7 @@ namespace Dorvara.Plugins.Authorizer
 
         private static string ToLocalizedString(string stringId)
         {
-            string word = stringId;
-
-            return word;
+            return stringId;
         }
 
         private static ClientStatus GetUnassignedLicenseCount(string userRoleToken, LogMessage logger, out int result)
